@@ -30,11 +30,11 @@ namespace Kit {
         /// </summary>
         public bool Hit { get { return Risk > 0; } }
         /// <summary>
-        /// Builds hive, view and subkey text, e.g. LocalMachine, Registry32, SubKey "Foo" gives
-        /// "HKLM\32\Foo"; the "HKLM" and "32"/"64" pieces are the same tokens DeleteRegTree and
-        /// RegExport parse.
+        /// Builds hive, view and the entry's key from the hive's root, e.g. LocalMachine, Registry32,
+        /// SubKey "Foo" gives "HKLM\32\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Foo"; the
+        /// "HKLM" and "32"/"64" pieces are the same tokens DeleteRegTree and RegExport parse.
         /// </summary>
-        public string Where { get { return (Hive == RegistryHive.LocalMachine ? "HKLM" : "HKCU") + "\\" + (View == RegistryView.Registry64 ? "64" : "32") + "\\" + SubKey; } }
+        public string Where { get { return (Hive == RegistryHive.LocalMachine ? "HKLM" : "HKCU") + "\\" + (View == RegistryView.Registry64 ? "64" : "32") + "\\" + Sys.UNINST + "\\" + SubKey; } }
         public string Family = "";
         public int Risk = 0;
         public string Note = "";
@@ -86,7 +86,7 @@ namespace Kit {
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool MoveFileExW(string existing, string target, int flags);
         const int MOVEFILE_DELAY_UNTIL_REBOOT = 4;
-        const string UNINST = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        internal const string UNINST = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
         /// <summary>
         /// Probes elevation by opening an HKLM key for writing; a denied open throws and is
