@@ -41,7 +41,7 @@ namespace Kit {
                 Keys = new[] { "hao123" } },
         };
         public static int KeyCount { get { int n = 0; foreach (var r in Rules) n += r.Keys.Length; return n; } }
-        const string RUN = @"SOFTWARE\Microsoft\Windows\CurrentVersion\";
+        const string CURRENT_VERSION = @"SOFTWARE\Microsoft\Windows\CurrentVersion\";
 
         /// <summary>
         /// The first rule one of whose keys the text contains, ignoring case; null when none does.
@@ -111,10 +111,10 @@ namespace Kit {
         static void ReadRun(List<StartupItem> list, string hive, string view, string run) {
             try {
                 using (var bk = Base(hive, view))
-                using (var k = bk.OpenSubKey(RUN + run)) {
+                using (var k = bk.OpenSubKey(CURRENT_VERSION + run)) {
                     if (k == null) return;
                     foreach (var v in k.GetValueNames())
-                        list.Add(new StartupItem { Name = v, Command = Sys.Str(k.GetValue(v)), HiveText = hive, ViewText = view, RegPath = RUN + run, ValueName = v,
+                        list.Add(new StartupItem { Name = v, Command = Sys.Str(k.GetValue(v)), HiveText = hive, ViewText = view, RegPath = CURRENT_VERSION + run, ValueName = v,
                             Location = hive + "\\" + run + (view == "32" ? "（32位）" : "") });
                 }
             } catch { }
