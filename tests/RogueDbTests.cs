@@ -40,5 +40,19 @@ namespace Security.Tests {
             Assert.Null(RogueDb.Match("https://www.bing.com/"));
             Assert.Null(RogueDb.Match(""));
         }
+
+        [Fact]
+        public void RemovingWhatIsAlreadyGoneReportsFailure() {
+            string folder;
+            Machine.Family(out folder);
+            var items = RogueDb.ScanStartup().Where(i => i.Risk > 0).ToList();
+            var log = new System.Collections.Generic.List<string>();
+            Assert.All(items, i => Assert.True(RogueDb.RemoveStartup(i, log)));
+            Assert.All(items, i => Assert.False(RogueDb.RemoveStartup(i, log)));
+            Assert.Equal("  × 启动项已不存在：HKCU\\Run / 2345PicHelper", log[2]);
+            Assert.StartsWith(@"  × 删除计划任务失败：\2345Explorer_Update  [ERROR:", log[3]);
+            Assert.False(Sys.DeleteService("NoSuchSvc", log));
+            Assert.StartsWith("  × 删除失败 服务/驱动：NoSuchSvc  [[SC] OpenService FAILED 1060:", log[4]);
+        }
     }
 }
