@@ -26,11 +26,11 @@ namespace Security.Tests {
         }
 
         /// <summary>
-        /// Empties the store, then makes the keys every Windows machine has, as stubs/start does.
+        /// Ends the processes Run started, empties the store, then makes the keys every Windows
+        /// machine has, as stubs/start does.
         /// </summary>
         public static void Reset() {
-            foreach (var p in started) try { p.Kill(); } catch { }
-            started.Clear();
+            foreach (var p in Process.GetProcesses()) try { if (p.MainModule.FileName.Contains("/security-tests/proc-")) p.Kill(); } catch { }
             foreach (var hive in new[] { Registry.LocalMachine, Registry.CurrentUser })
                 foreach (var n in hive.GetSubKeyNames()) hive.DeleteSubKeyTree(n);
             Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control").Close();
@@ -104,11 +104,8 @@ namespace Security.Tests {
         public static Process Run(string name) {
             string exe = Path.Combine(Folder("proc-" + name, 0), name);
             File.Copy("/bin/sleep", exe);
-            var p = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
-            started.Add(p);
-            return p;
+            return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
         }
-        static readonly List<Process> started = new List<Process>();
 
         // ---------------- windows ----------------
         public static T Show<T>(T form) where T : Form { form.Show(); Application.DoEvents(); return form; }
