@@ -187,7 +187,7 @@ namespace Kit {
                 foreach (var p in ScanRogueProcesses()) if (p[2] == e.Family) Sys.KillByName(p[0], log);
             }
             var own = new List<SvcInfo>();
-            foreach (var s in ScanRogueServices()) if (Match(s).Family == e.Family) own.Add(s);
+            if (svcs || drivers) foreach (var s in ScanRogueServices()) if (Match(s).Family == e.Family) own.Add(s);
             if (svcs) {
                 log.Add("  [服务] 停止并删除家族服务");
                 foreach (var s in own) if (!s.IsDriver) { Sys.StopService(s.Name, log); Sys.DeleteService(s.Name, log); }
