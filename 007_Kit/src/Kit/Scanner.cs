@@ -217,8 +217,10 @@ namespace Kit {
         }
         static void Backup(string hive, string view, string sub, List<string> log) {
             string file = Path.Combine(Sys.WorkDir, hive + "_" + view + "_" + sub.Replace('\\', '_') + ".reg");
+            DateTime start = DateTime.Now.AddSeconds(-1);
             Sys.RegExport(hive, view, sub, file, log);
-            log.Add((File.Exists(file) ? "  √ 已备份：" : "  × 备份失败：") + hive + "\\" + sub + " -> " + file);
+            // an older backup of the same key does not count as this one
+            log.Add((File.Exists(file) && File.GetLastWriteTime(file) >= start ? "  √ 已备份：" : "  × 备份失败：") + hive + "\\" + sub + " -> " + file);
         }
     }
 }
