@@ -26,24 +26,28 @@ namespace Security.Tests {
         public void RegistryCleanerBacksUpAndDeletesCheckedRows() {
             foreach (var d in Directory.GetDirectories(Sys.WorkDir, "regbackup_*")) Directory.Delete(d, true);
             LayStale();
-            Machine.Set(@"HKLM\SOFTWARE\2345.com", "Channel", "bundle");
+            Machine.Set(@"HKLM\SOFTWARE\2345.com", "Channel", "hklm-bundle");
+            Machine.Set(@"HKCU\Software\2345.com", "Channel", "hkcu-bundle");
             Machine.Set(Machine.HOME_PAGE, "Start Page", "https://www.2345.com/?k1234");
             var f = Machine.Show(new RegCleanForm());
             var rows = Machine.Rows(f);
             Assert.Contains(@"[x] 失效卸载项 | HKLM\64\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\oldtool | OldTool — 安装目录已不存在（卸载入口在别处，无法证明软件还在）", rows);
             Assert.Contains(rows, r => r.StartsWith("[ ] 卸载入口缺失 | ") && r.Contains("Broken — "));
             Assert.Contains(@"[x] 流氓厂商键 | HKLM\64\SOFTWARE\2345.com | 2345 全家桶 留下的软件根键", rows);
+            Assert.Contains(@"[x] 流氓厂商键 | HKCU\64\SOFTWARE\2345.com | 2345 全家桶 留下的软件根键", rows);
             Assert.Contains(@"[x] 主页劫持 | HKCU\-\Software\Microsoft\Internet Explorer\Main -> Start Page | 当前值：https://www.2345.com/?k1234", rows);
             Assert.DoesNotContain(rows, r => r.Contains("Healthy"));
 
             Assert.Equal(new[] { "确认" }, Machine.Click(f, "② 删除勾选项"));
             Assert.False(Machine.Exists(Machine.UNINSTALL + "OldTool"));
             Assert.False(Machine.Exists(@"HKLM\SOFTWARE\2345.com"));
+            Assert.False(Machine.Exists(@"HKCU\Software\2345.com"));
             Assert.Null(Machine.Get(Machine.HOME_PAGE, "Start Page"));
             Assert.True(Machine.Exists(Machine.UNINSTALL + "Broken"));
             string backup = Directory.GetDirectories(Sys.WorkDir, "regbackup_*").Single();
-            Assert.Contains("OldTool", File.ReadAllText(Path.Combine(backup, "SOFTWARE_Microsoft_Windows_CurrentVersion_Uninstall_oldtool.reg")));
-            Assert.Contains("bundle", File.ReadAllText(Path.Combine(backup, "SOFTWARE_2345.com.reg")));
+            Assert.Contains("OldTool", File.ReadAllText(Path.Combine(backup, "HKLM_64_SOFTWARE_Microsoft_Windows_CurrentVersion_Uninstall_oldtool.reg")));
+            Assert.Contains("hklm-bundle", File.ReadAllText(Path.Combine(backup, "HKLM_64_SOFTWARE_2345.com.reg")));
+            Assert.Contains("hkcu-bundle", File.ReadAllText(Path.Combine(backup, "HKCU_64_SOFTWARE_2345.com.reg")));
             Assert.Equal(new[] { "卸载入口缺失" }, Machine.Rows(f).Select(r => r.Substring(4, r.IndexOf(" | ") - 4)).Distinct());
             f.Close();
         }

@@ -298,15 +298,15 @@ namespace PriteLin
         }
 
         /// <summary>
-        /// Exports hive\view\sub into dir with the subkey's backslashes turned into underscores, so
-        /// SOFTWARE\Vendor becomes SOFTWARE_Vendor.reg. Any exception is swallowed, so a failed
-        /// export never stops the delete that follows.
+        /// Exports hive\view\sub into dir as hive_view_ and the subkey with its backslashes turned
+        /// into underscores, so HKLM\64\SOFTWARE\Vendor becomes HKLM_64_SOFTWARE_Vendor.reg. Any
+        /// exception is swallowed, so a failed export never stops the delete that follows.
         /// </summary>
         void Backup(string hive, string view, string sub, string dir)
         {
             try
             {
-                string safe = sub.Replace('\\', '_');
+                string safe = hive + "_" + view + "_" + sub.Replace('\\', '_');
                 var lines = new List<string>();
                 Sys.RegExport(hive, view, sub, Path.Combine(dir, safe + ".reg"), lines);
                 foreach (var l in lines) Write(l);
