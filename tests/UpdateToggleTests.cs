@@ -15,7 +15,12 @@ namespace Security.Tests {
 
             Machine.Click(f, "切换状态");
             Assert.Equal("将关闭", state.Text);
+            // clicks while the run is going change nothing
+            var log = Machine.Find<System.Windows.Forms.RichTextBox>(f, l => true);
+            bool clicked = false;
+            log.TextChanged += delegate { if (!clicked && log.Text.Contains("禁用 wuauserv")) { clicked = true; Machine.Click(f, "切换状态"); Machine.Click(f, "应用设置"); } };
             Assert.Equal(new[] { "完成" }, Machine.Click(f, "应用设置"));
+            Assert.True(clicked);
             Assert.Equal(4, Machine.Get(Machine.SERVICES + "wuauserv", "Start"));
             Assert.Equal(1, Machine.Get(AU, "NoAutoUpdate"));
             Assert.Contains("禁用 wuauserv -> [SC] ChangeServiceConfig SUCCESS", Machine.Log(f));

@@ -121,6 +121,9 @@ namespace PriteLin {
         void Apply() {
             if (!pending) { MessageBox.Show(this, "请先点“切换状态”，再点“应用设置”。", "提示"); return; }
             this.Cursor = Cursors.WaitCursor;
+            // Write pumps messages, so both buttons are off until the run ends; a click meanwhile
+            // can neither start a second run nor flip isOn.
+            bToggle.Enabled = bApply.Enabled = false;
             log.Clear();
             Write("开始" + (isOn ? "开启" : "关闭") + " Windows 更新……");
             // Each step runs whether or not earlier ones failed; their output is only logged.
@@ -164,6 +167,7 @@ namespace PriteLin {
             // The log is saved before the cursor is restored and the completion message is shown.
             Sys.SaveLog("Windows更新开关", log.Text);
             this.Cursor = Cursors.Default;
+            bToggle.Enabled = bApply.Enabled = true;
             MessageBox.Show(this, "已" + (isOn ? "开启" : "关闭") + " Windows 更新。\r\n部分设置需重启或注销后完全生效。", "完成");
         }
         /// <summary>
@@ -187,6 +191,7 @@ namespace PriteLin {
         /// to selftest_10_Windows更新开关.txt in Sys.WorkDir, and returns without calling EnsureAdmin
         /// or showing a form.
         /// </summary>
+        [STAThread]
         public static void Main(string[] args) {
             bool test = false;
             foreach (string a in args) if (a == "--selftest") test = true;
