@@ -282,8 +282,9 @@ namespace PriteLin
                         // layout as the hijack target.
                         string ash = segs[0], asv = segs[1];
                         var ssb = new StringBuilder(); for (int k = 2; k < segs.Length; k++) { if (ssb.Length > 0) ssb.Append('\\'); ssb.Append(segs[k]); }
-                        // The export runs first so the tree is saved while it still exists.
-                        Backup(ash, asv, ssb.ToString(), dir);
+                        // The export runs first so the tree is saved while it still exists; a key
+                        // whose export fails is kept.
+                        if (!Backup(ash, asv, ssb.ToString(), dir)) throw new IOException("备份失败，未删除");
                         var lines = new List<string>();
                         Sys.DeleteRegTree(ash, asv, ssb.ToString(), lines);
                         foreach (var l in lines) Write(l);
@@ -299,10 +300,10 @@ namespace PriteLin
 
         /// <summary>
         /// Exports hive\view\sub into dir as hive_view_ and the subkey with its backslashes turned
-        /// into underscores, so HKLM\64\SOFTWARE\Vendor becomes HKLM_64_SOFTWARE_Vendor.reg. Any
-        /// exception is swallowed, so a failed export never stops the delete that follows.
+        /// into underscores, so HKLM\64\SOFTWARE\Vendor becomes HKLM_64_SOFTWARE_Vendor.reg. Returns
+        /// whether the .reg file was written; any exception counts as a failed export.
         /// </summary>
-        void Backup(string hive, string view, string sub, string dir)
+        bool Backup(string hive, string view, string sub, string dir)
         {
             try
             {
@@ -310,8 +311,9 @@ namespace PriteLin
                 var lines = new List<string>();
                 Sys.RegExport(hive, view, sub, Path.Combine(dir, safe + ".reg"), lines);
                 foreach (var l in lines) Write(l);
+                return File.Exists(Path.Combine(dir, safe + ".reg"));
             }
-            catch { }
+            catch { return false; }
         }
 
         void DeleteValue(string hiveText, string viewText, string path, string name)
@@ -372,6 +374,7 @@ namespace PriteLin
                         string icon = e.DisplayIcon.Replace("\"", "").Trim();
                         int ci = icon.LastIndexOf(',');
                         if (ci > 2) icon = icon.Substring(0, ci).Trim();
+                        try { icon = Environment.ExpandEnvironmentVariables(icon); } catch { }
                         iconAlive = icon.IndexOf('\\') >= 0 && File.Exists(icon);
                     }
                     // An existing folder with a missing uninstaller counts as weak; with no folder
