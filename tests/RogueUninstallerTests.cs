@@ -17,6 +17,7 @@ namespace Security.Tests {
 
             Assert.Equal(new[] { "确认强制卸载", "需要重启完成清理" }, Machine.Click(f, "② 强制卸载勾选项"));
             Assert.True(proc.WaitForExit(5000));
+            Assert.Contains("本次强制卸载完成：处理 ", Machine.Log(f));
             Assert.False(Machine.Exists(Machine.SERVICES + "2345SafeSvc"));
             Assert.False(Machine.Exists(Machine.SERVICES + "2345SafeDrv"));
             Assert.False(Machine.Exists(Machine.UNINSTALL + "2345Pic"));

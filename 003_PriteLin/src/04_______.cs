@@ -40,7 +40,7 @@ namespace PriteLin
             log = Kit.Theme.LogBox(this);
 
             var b1 = Kit.Theme.Btn(this, "① 刷新启动项", 22, 96, 150, 38, Kit.Theme.Blue);
-            b1.Click += delegate { Scan(); };
+            b1.Click += delegate { log.Clear(); Scan(); };
             var b2 = Kit.Theme.Btn(this, "只勾选命中流氓", 182, 96, 160, 38, Kit.Theme.Panel2);
             b2.Click += delegate { CheckRogue(); };
             var b3 = Kit.Theme.Btn(this, "② 删除勾选项", 352, 96, 150, 38, Kit.Theme.Accent);
@@ -85,7 +85,6 @@ namespace PriteLin
                 list.Items.Add(row);
                 if (it.Risk > 0) risk++;
             }
-            log.Clear();
             Write("载入启动项 " + all.Count + " 条，其中命中流氓特征 " + risk + " 条。");
             Write("提示：删除启动项只会阻止开机自启，不会删除程序本体；要彻底清除请配合“流氓软件强制卸载器”。");
             Cursor = Cursors.Default;

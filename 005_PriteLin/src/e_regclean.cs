@@ -36,7 +36,7 @@ namespace PriteLin
             list.Columns.Add("类型", 150); list.Columns.Add("注册表位置", 520); list.Columns.Add("说明", 420);
             log = Theme.LogBox(this);
             var btnScan = Theme.Btn(this, "① 扫描注册表", 22, 96, 150, 38, Theme.Blue);
-            btnScan.Click += delegate { Scan(); };
+            btnScan.Click += delegate { log.Clear(); Scan(); };
             var btnAll = Theme.Btn(this, "全选", 182, 96, 90, 38, Theme.Panel2);
             btnAll.Click += delegate { foreach (ListViewItem it in list.Items) it.Checked = true; };
             var btnDel = Theme.Btn(this, "② 删除勾选项", 282, 96, 160, 38, Theme.Accent);
@@ -129,7 +129,6 @@ namespace PriteLin
                 list.Items.Add(li);
             }
 
-            log.Clear();
             {
                 // real counts pre-checked uninstall rows and weak counts the two unchecked
                 // uninstall verdicts; rogue key and hijack rows fall in neither, so real + weak

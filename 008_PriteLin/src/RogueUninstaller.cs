@@ -33,7 +33,7 @@ public class RogueUninstallerForm : Form {
         log = Theme.LogBox(this);
 
         // 顶部按钮
-        Button bScan = Theme.Btn(this, "① 扫描本机", 22, 96, 140, 38, Theme.Blue); bScan.Click += delegate { Scan(); };
+        Button bScan = Theme.Btn(this, "① 扫描本机", 22, 96, 140, 38, Theme.Blue); bScan.Click += delegate { log.Clear(); Scan(); };
         Button bAll = Theme.Btn(this, "勾选全部命中", 172, 96, 140, 38, Theme.Panel2); bAll.Click += delegate { CheckAll(); };
         Button bNone = Theme.Btn(this, "取消全选", 322, 96, 110, 38, Theme.Panel2); bNone.Click += delegate { foreach (ListViewItem it in list.Items) it.Checked = false; };
         Button bDo = Theme.Btn(this, "② 强制卸载勾选项", 442, 96, 180, 38, Theme.Accent); bDo.Click += delegate { RemoveChecked(); };
@@ -69,7 +69,6 @@ public class RogueUninstallerForm : Form {
 
     void Scan() {
         Cursor = Cursors.WaitCursor;
-        log.Clear();
         Write("正在扫描已安装软件与流氓特征库……");
         // The full list is kept so the totals count every installed program, not only hits.
         List<UninstallEntry> all = RogueDb.ScanInstalled();

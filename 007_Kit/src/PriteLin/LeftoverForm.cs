@@ -49,7 +49,7 @@ namespace PriteLin
             log = Kit.Theme.LogBox(this);
 
             var b1 = Kit.Theme.Btn(this, "① 深度扫描", 22, 96, 140, 38, Kit.Theme.Blue);
-            b1.Click += (s, e) => Scan();
+            b1.Click += (s, e) => { log.Clear(); Scan(); };
             var b2 = Kit.Theme.Btn(this, "② 清理勾选项", 172, 96, 150, 38, Kit.Theme.Accent);
             b2.Click += (s, e) => Clean();
             var b3 = Kit.Theme.Btn(this, "导出扫描报告", 332, 96, 150, 38, Kit.Theme.Panel2);
@@ -83,7 +83,6 @@ namespace PriteLin
             // for Clean.
             items.Clear();
             list.Items.Clear();
-            log.Clear();
             Write("开始扫描残留……");
 
             // ---- 1. 失效的卸载登记项（指向的目录已不存在）----
@@ -277,8 +276,8 @@ namespace PriteLin
                 Application.DoEvents();
             }
             Write("清理完成：处理 " + ok + " 处。");
-            // The rescan clears the log box, so the cleaning messages above are replaced by the
-            // new scan's output.
+            // The rescan writes below the cleaning messages above; only the scan button clears
+            // the log box.
             Scan();     // 重新扫一遍看效果
         }
 
