@@ -61,6 +61,13 @@ namespace Security.Tests {
             Assert.Contains(@"[x] 失效卸载项 | HKLM\64\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\oldtool | OldTool — 安装目录已不存在", rows);
             Assert.Contains(rows, r => r.StartsWith("[x] 空壳目录 | ") && r.EndsWith("Broken — 目录几乎为空（0 B）"));
             Assert.Contains(@"[x] 孤儿服务 | oldsvc -> C:\Program Files\Old\oldsvc.exe | 文件已不存在，仅剩注册表登记项", rows);
+            // a click on the scan button while it scans starts no second scan
+            var log = Machine.Find<System.Windows.Forms.RichTextBox>(f, l => true);
+            bool clicked = false;
+            log.TextChanged += delegate { if (!clicked && log.Text.Contains("开始扫描残留")) { clicked = true; Machine.Click(f, "① 深度扫描"); } };
+            Machine.Click(f, "① 深度扫描");
+            Assert.True(clicked);
+            Assert.Equal(rows, Machine.Rows(f));
 
             Assert.Equal(new[] { "确认" }, Machine.Click(f, "② 清理勾选项"));
             Assert.False(Machine.Exists(Machine.UNINSTALL + "OldTool"));

@@ -189,9 +189,9 @@ namespace Kit {
                 using (var bk = RegistryKey.OpenBaseKey(hive, view)) {
                     RegistryKey parent = null;
                     // 拆出父路径与末级名称
-                    string parentPath = subKey;
+                    string parentPath = "";
                     // Splits at the last backslash, e.g. "SOFTWARE\A\B" gives parent "SOFTWARE\A"
-                    // and leaf "B".
+                    // and leaf "B"; a single segment such as "A" has the hive itself as parent.
                     int ai = subKey.LastIndexOf('\\');
                     string leaf = subKey;
                     if (ai > 0) { parentPath = subKey.Substring(0, ai); leaf = subKey.Substring(ai + 1); }
@@ -224,6 +224,7 @@ namespace Kit {
                 // Waits at most 8 seconds and never checks the exit code, so the caller is not
                 // told whether the export succeeded; /y overwrites an existing file.
                 p.WaitForExit(8000);
+                p.Close();
             } catch {}
         }
 
@@ -348,6 +349,7 @@ namespace Kit {
                 var p = Process.Start(psi);
                 string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.WaitForExit(15000);
+                p.Close();
                 return o;
             } catch (Exception ex) { return ex.Message; }
         }

@@ -27,6 +27,7 @@ namespace PriteLin
     {
         ListView list;
         RichTextBox log;
+        Button b1;
         /// <summary>
         /// Each entry is {category label, location, detail}; its index matches the row index in
         /// list, which Clean depends on.
@@ -48,7 +49,7 @@ namespace PriteLin
 
             log = Kit.Theme.LogBox(this);
 
-            var b1 = Kit.Theme.Btn(this, "① 深度扫描", 22, 96, 140, 38, Kit.Theme.Blue);
+            b1 = Kit.Theme.Btn(this, "① 深度扫描", 22, 96, 140, 38, Kit.Theme.Blue);
             b1.Click += (s, e) => { log.Clear(); Scan(); };
             var b2 = Kit.Theme.Btn(this, "② 清理勾选项", 172, 96, 150, 38, Kit.Theme.Accent);
             b2.Click += (s, e) => Clean();
@@ -79,6 +80,9 @@ namespace PriteLin
         void Scan()
         {
             Cursor = Cursors.WaitCursor;
+            // Write pumps messages, so the scan button is off until the scan ends; a second scan
+            // started meanwhile would leave more rows than items.
+            b1.Enabled = false;
             // Both the cache and the ListView are cleared together to keep their indexes aligned
             // for Clean.
             items.Clear();
@@ -183,6 +187,7 @@ namespace PriteLin
                 list.Items.Add(li);
             }
             Write("扫描完成：共发现 " + items.Count + " 处残留。");
+            b1.Enabled = true;
             Cursor = Cursors.Default;
         }
 
