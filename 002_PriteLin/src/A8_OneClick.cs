@@ -108,7 +108,8 @@ namespace PriteLin
             // The log fills everything below y=246, leaving a 20px margin on each side and at the
             // bottom.
             log.SetBounds(20, 246, w - 40, h - 266);
-            bar.Width = w - 60;
+            // The bar ends 18px left of the counter, as in the constructor.
+            bar.Width = w - 220;
             // Keeps the counter pinned 180px from the right edge; the constructor's x=700 is
             // overwritten here.
             lCount.Location = new Point(w - 180, 98);
@@ -244,7 +245,7 @@ namespace PriteLin
                 try
                 {
                     string tmp = Path.GetTempPath();
-                    foreach (string f in Directory.GetFiles(tmp, "*", SearchOption.AllDirectories))
+                    foreach (string f in Kit.Sys.ListFiles(tmp))
                     {
                         // sz is read before File.Delete and added only after the delete returns,
                         // so locked or failed files add nothing to bytes.

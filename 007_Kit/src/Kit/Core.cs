@@ -408,13 +408,27 @@ namespace Kit {
             long total = 0;
             try {
                 if (!Directory.Exists(dir)) return 0;
-                // One inaccessible subfolder makes the whole recursive listing throw, so the
-                // result can be 0 for a large folder.
-                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) {
+                // A subfolder that cannot be listed adds nothing; the rest is still counted.
+                foreach (var f in ListFiles(dir)) {
                     try { total += new FileInfo(f).Length; } catch { }
                 }
             } catch { }
             return total;
+        }
+
+        /// <summary>
+        /// Every file under dir, folder by folder, so a subfolder that cannot be listed is skipped
+        /// instead of ending the whole listing.
+        /// </summary>
+        public static List<string> ListFiles(string dir) {
+            var files = new List<string>();
+            var dirs = new Stack<string>();
+            dirs.Push(dir);
+            while (dirs.Count > 0) {
+                string d = dirs.Pop();
+                try { files.AddRange(Directory.GetFiles(d)); foreach (var s in Directory.GetDirectories(d)) dirs.Push(s); } catch { }
+            }
+            return files;
         }
 
         // ---------------- 重启 ----------------

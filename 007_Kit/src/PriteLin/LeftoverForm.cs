@@ -289,14 +289,14 @@ namespace PriteLin
         /// <summary>
         /// Deletes only files, recursively, never directories. freed sums the lengths of files that
         /// were actually deleted, read before each delete, so a locked or unreadable file adds
-        /// nothing. If listing the tree fails, the result is 0.
+        /// nothing. A subfolder that cannot be listed is skipped.
         /// </summary>
         long CleanTemp(string dir)
         {
             long freed = 0;
             try
             {
-                foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                foreach (string f in Kit.Sys.ListFiles(dir))
                 {
                     try
                     {
