@@ -153,14 +153,16 @@ namespace PriteLin
         {
             List<SvcInfo> lst = Sel();
             if (lst.Count == 0) { MessageBox.Show(this, "请先勾选驱动。", "提示"); return; }
+            int n = 0;
             foreach (SvcInfo s in lst)
             {
                 // Start is written as DWORD 4 in the service's registry key; errors are logged
-                // rather than thrown.
-                SetStart(s.Name, 4); // 4 = DISABLED
+                // rather than thrown, and only rows actually written are reported and counted.
+                if (!SetStart(s.Name, 4)) continue; // 4 = DISABLED
                 Write("  √ 已禁用（启动类型=禁用）：" + s.Name);
+                n++;
             }
-            MessageBox.Show(this, "已禁用 " + lst.Count + " 项，重启后生效。", "完成");
+            MessageBox.Show(this, "已禁用 " + n + " 项，重启后生效。", "完成");
             Scan();
         }
 
@@ -181,10 +183,10 @@ namespace PriteLin
                 bool del = false;
                 try
                 {
-                    RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services", true);
+                    using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services", true))
                     // Because throwOnMissingSubKey is false, del becomes true whenever the
                     // Services key opens, even if the named subkey was already gone.
-                    if (rk != null) { rk.DeleteSubKeyTree(s.Name, false); rk.Close(); del = true; }
+                    if (rk != null) { rk.DeleteSubKeyTree(s.Name, false); del = true; }
                 }
                 catch (Exception ex) { Write("  × 删除服务键失败：" + ex.Message); }
                 if (!del)
@@ -212,14 +214,16 @@ namespace PriteLin
             Sys.AskReboot(this, "驱动已删除，重启后彻底生效。");
         }
 
-        void SetStart(string name, int start)
+        bool SetStart(string name, int start)
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + name, true);
-                if (rk != null) { rk.SetValue("Start", start, RegistryValueKind.DWord); rk.Close(); }
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + name, true))
+                    if (rk != null) { rk.SetValue("Start", start, RegistryValueKind.DWord); return true; }
+                Write("  × 设置启动类型失败：" + name + " 服务键不存在");
             }
             catch (Exception ex) { Write("  × 设置启动类型失败：" + name + " " + ex.Message); }
+            return false;
         }
 
         /// <summary>
