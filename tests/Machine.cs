@@ -30,7 +30,7 @@ namespace Security.Tests {
         /// machine has, as stubs/start does.
         /// </summary>
         public static void Reset() {
-            foreach (var p in Process.GetProcesses()) try { if (p.MainModule.FileName.Contains("/security-tests/proc-")) p.Kill(); } catch { }
+            foreach (var p in Process.GetProcesses()) try { if (p.MainModule.FileName.Contains("/security-tests/proc-")) { p.Kill(); p.WaitForExit(5000); } } catch { }
             foreach (var hive in new[] { Registry.LocalMachine, Registry.CurrentUser })
                 foreach (var n in hive.GetSubKeyNames()) hive.DeleteSubKeyTree(n);
             Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Control").Close();
