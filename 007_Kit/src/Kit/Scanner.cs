@@ -177,7 +177,7 @@ namespace Kit {
         // ---------------- 强制卸载 ----------------
         /// <summary>
         /// Runs the chosen steps in order 进程/服务/驱动/注册表/文件 for one hit; every registry key is
-        /// exported into Sys.WorkDir before it is deleted.
+        /// exported into Sys.WorkDir before it is deleted, and a key whose export fails is kept.
         /// </summary>
         public static void ForceRemove(UninstallEntry e, bool procs, bool svcs, bool drivers, bool reg, bool files, List<string> log) {
             log.Add("▶ 强制卸载：" + e.Name + "（" + e.Family + "）");
@@ -203,11 +203,9 @@ namespace Kit {
             if (reg) {
                 log.Add("  [注册表] 备份后删除卸载登记项与厂商根键（备份目录：" + Sys.WorkDir + "）");
                 string[] w = e.Where.Split(new char[] { '\\' }, 3);
-                Backup(w[0], w[1], w[2], log);
-                Sys.DeleteUninstallEntry(e, log);
+                if (Backup(w[0], w[1], w[2], log)) Sys.DeleteUninstallEntry(e, log);
                 foreach (var r in ScanRogueRegRoots()) if (r[3] == e.Family) {
-                    Backup(r[0], r[1], r[2], log);
-                    Sys.DeleteRegTree(r[0], r[1], r[2], log);
+                    if (Backup(r[0], r[1], r[2], log)) Sys.DeleteRegTree(r[0], r[1], r[2], log);
                 }
             }
             if (files) {
@@ -215,12 +213,14 @@ namespace Kit {
                 if (!Sys.DeleteDir(e.InstallLocation, log)) log.Add("  · 安装目录不存在或未能删除：" + e.InstallLocation);
             }
         }
-        static void Backup(string hive, string view, string sub, List<string> log) {
+        static bool Backup(string hive, string view, string sub, List<string> log) {
             string file = Path.Combine(Sys.WorkDir, hive + "_" + view + "_" + sub.Replace('\\', '_') + ".reg");
             DateTime start = DateTime.Now.AddSeconds(-1);
             Sys.RegExport(hive, view, sub, file, log);
-            // an older backup of the same key does not count as this one
-            log.Add((File.Exists(file) && File.GetLastWriteTime(file) >= start ? "  √ 已备份：" : "  × 备份失败：") + hive + "\\" + sub + " -> " + file);
+            // an older backup of the same key does not count as this one; a key without one is kept
+            bool ok = File.Exists(file) && File.GetLastWriteTime(file) >= start;
+            log.Add((ok ? "  √ 已备份：" : "  × 备份失败，未删除：") + hive + "\\" + sub + " -> " + file);
+            return ok;
         }
     }
 }
