@@ -306,11 +306,11 @@ namespace PriteLin
         {
             try
             {
-                string safe = hive + "_" + view + "_" + sub.Replace('\\', '_');
+                string file = Path.Combine(dir, hive + "_" + view + "_" + sub.Replace('\\', '_') + ".reg");
                 var lines = new List<string>();
-                Sys.RegExport(hive, view, sub, Path.Combine(dir, safe + ".reg"), lines);
+                Sys.RegExport(hive, view, sub, file, lines);
                 foreach (var l in lines) Write(l);
-                return File.Exists(Path.Combine(dir, safe + ".reg"));
+                return File.Exists(file);
             }
             catch { return false; }
         }
