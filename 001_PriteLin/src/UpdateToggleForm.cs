@@ -42,7 +42,7 @@ namespace PriteLin {
             bApply = Theme.Btn(this, "应用设置", 230, 292, 180, 52, Theme.Accent);
             bApply.Click += delegate { Apply(); };
             var bRef = Theme.Btn(this, "刷新状态", 426, 292, 140, 52, Theme.Panel2);
-            bRef.Click += delegate { Refresh2(); };
+            bRef.Click += delegate { RefreshState(); };
 
             log = Theme.LogBox(this);
             log.SetBounds(30, 366, 900, 200);
@@ -52,7 +52,7 @@ namespace PriteLin {
             // and its top at 366, so 60 = 30 + 30 and 396 = 366 + 30.
             this.Resize += delegate { log.Width = ClientSize.Width - 60; log.Height = ClientSize.Height - 396; };
 
-            Shown += delegate { Refresh2(); };
+            Shown += delegate { RefreshState(); };
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace PriteLin {
             } catch { return false; }
         }
 
-        void Refresh2() {
+        void RefreshState() {
             int w = GetStart("wuauserv");
             bool p = PolicyDisabled();
             // Off requires both conditions. For example, w = 4 with p = false gives isOn = true,
@@ -161,7 +161,7 @@ namespace PriteLin {
             // Re-reads the registry, so isOn and the labels now show the result actually reached
             // rather than the requested one, and the completion message below reports that
             // read-back state.
-            Refresh2();
+            RefreshState();
             Write("wuauserv = " + StartText(GetStart("wuauserv")) + "，组策略禁止自动更新 = " + (PolicyDisabled() ? "是" : "否"));
             Write("===================================");
             // The log is saved before the cursor is restored and the completion message is shown.
@@ -200,7 +200,7 @@ namespace PriteLin {
                 try { RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\wuauserv"); if (k != null) { wu = Convert.ToInt32(k.GetValue("Start")); k.Close(); } } catch { }
                 bool p = false;
                 try { RegistryKey k2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU"); if (k2 != null) { object v = k2.GetValue("NoAutoUpdate"); p = v != null && Convert.ToInt32(v) == 1; k2.Close(); } } catch { }
-                // Applies the same rule as Refresh2: 关闭 only when Start is 4 and the policy is
+                // Applies the same rule as RefreshState: 关闭 only when Start is 4 and the policy is
                 // set, otherwise 开启.
                 File.WriteAllText(Path.Combine(Sys.WorkDir, "selftest_10_Windows更新开关.txt"), "wuauserv Start=" + wu + " 组策略禁止=" + p + " 判定=" + ((wu == 4 && p) ? "关闭" : "开启"), System.Text.Encoding.UTF8);
                 return;
