@@ -72,8 +72,8 @@ namespace PriteLin
             // Run blocks this handler until all stages finish, and bGo is disabled meanwhile so
             // DoEvents cannot start a second run.
             bGo.Click += delegate { Run(); };
-            Button bGuide = Kit.Theme.Btn(this, "导出清理报告", 236, 186, 150, 46, Kit.Theme.Panel2);
-            bGuide.Click += delegate
+            Button bReport = Kit.Theme.Btn(this, "导出清理报告", 236, 186, 150, 46, Kit.Theme.Panel2);
+            bReport.Click += delegate
             {
                 Kit.Sys.SaveLog("一键清理报告", log.Text);
                 MessageBox.Show(this, "已保存到：\r\n" + Kit.Sys.WorkDir, "已导出");
