@@ -125,7 +125,8 @@ namespace PriteLin
                 string st = bad ? "文件缺失（残留）" : "正常";
                 if (r != null) st = st + " / " + r.Family;
                 it.SubItems.Add(st);
-                // Sel casts Tag back to SvcInfo, so every row must carry its service here.
+                // CheckedDrivers casts Tag back to SvcInfo, so every row must carry its service
+                // here.
                 it.Tag = s;
                 // When both flags apply, the rogue colour wins over the missing-file colour.
                 if (r != null) it.ForeColor = Color.FromArgb(255, 150, 140);
@@ -141,7 +142,7 @@ namespace PriteLin
         /// Only rows currently shown are seen, so checked rows hidden by a filter are left out, and
         /// checks vanish whenever Fill clears the items.
         /// </summary>
-        List<SvcInfo> Sel()
+        List<SvcInfo> CheckedDrivers()
         {
             List<SvcInfo> lst = new List<SvcInfo>();
             foreach (ListViewItem it in list.Items)
@@ -151,7 +152,7 @@ namespace PriteLin
 
         void DisableChecked()
         {
-            List<SvcInfo> lst = Sel();
+            List<SvcInfo> lst = CheckedDrivers();
             if (lst.Count == 0) { MessageBox.Show(this, "请先勾选驱动。", "提示"); return; }
             int n = 0;
             foreach (SvcInfo s in lst)
@@ -168,7 +169,7 @@ namespace PriteLin
 
         void DeleteChecked()
         {
-            List<SvcInfo> lst = Sel();
+            List<SvcInfo> lst = CheckedDrivers();
             if (lst.Count == 0) { MessageBox.Show(this, "请先勾选驱动。", "提示"); return; }
             // Button2 makes Cancel the default, so pressing Enter does not delete anything.
             DialogResult r = MessageBox.Show(this, "将强制删除 " + lst.Count + " 个驱动项：停止服务 → 删除服务键 → 重启后删除 .sys 文件。\r\n\r\n如果误删了磁盘/网卡/显卡驱动，可能蓝屏或无法开机，是否确认？", "高危操作确认", MessageBoxButtons.OKCancel, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button2);
