@@ -120,12 +120,12 @@ namespace PriteLin
             foreach (var h in ScanHijack())
                 items.Add(h);
 
-            foreach (var it3 in items)
+            foreach (var item in items)
             {
-                var li = new ListViewItem(it3[0]);
-                li.SubItems.Add(it3[1]);
-                li.SubItems.Add(it3[2]);
-                li.Checked = it3.Length > 3 ? it3[3] != "0" : true;
+                var li = new ListViewItem(item[0]);
+                li.SubItems.Add(item[1]);
+                li.SubItems.Add(item[2]);
+                li.Checked = item.Length > 3 ? item[3] != "0" : true;
                 list.Items.Add(li);
             }
 
@@ -134,8 +134,8 @@ namespace PriteLin
                 // uninstall verdicts; rogue key and hijack rows fall in neither, so real + weak
                 // can be below the total.
                 int real = 0, weak = 0;
-                foreach (var it3 in items)
-                { if (it3[0] == "失效卸载项") real++; else if (it3[0] == "卸载入口缺失" || it3[0] == "卸载入口异常") weak++; }
+                foreach (var item in items)
+                { if (item[0] == "失效卸载项") real++; else if (item[0] == "卸载入口缺失" || item[0] == "卸载入口异常") weak++; }
                 Write("扫描完成：共 " + items.Count + " 条，其中确认失效卸载项 " + real + " 条，仅卸载入口异常 " + weak + " 条（默认不勾选）。");
                 Write("· 失效卸载项：注册表还留着，但安装目录和卸载程序都找不到了 —— 才会被默认勾选。");
                 Write("· 卸载入口缺失/异常：软件本体还在，只是卸载程序或安装目录对不上，清掉注册表会让你没法正常卸载，所以默认不勾。");
@@ -279,13 +279,13 @@ namespace PriteLin
                         string[] segs = path.Split('\\');
                         // The location is read as hive, view, then subkey segments, the same
                         // layout as the hijack target.
-                        string ash = segs[0], asv = segs[1];
-                        var ssb = new StringBuilder(); for (int k = 2; k < segs.Length; k++) { if (ssb.Length > 0) ssb.Append('\\'); ssb.Append(segs[k]); }
+                        string hive = segs[0], view = segs[1];
+                        var sb = new StringBuilder(); for (int k = 2; k < segs.Length; k++) { if (sb.Length > 0) sb.Append('\\'); sb.Append(segs[k]); }
                         // The export runs first so the tree is saved while it still exists; a key
                         // whose export fails is kept.
-                        if (!Backup(ash, asv, ssb.ToString(), dir)) throw new IOException("备份失败，未删除");
+                        if (!Backup(hive, view, sb.ToString(), dir)) throw new IOException("备份失败，未删除");
                         var lines = new List<string>();
-                        Sys.DeleteRegTree(ash, asv, ssb.ToString(), lines);
+                        Sys.DeleteRegTree(hive, view, sb.ToString(), lines);
                         foreach (var l in lines) Write(l);
                         done++;
                     }
