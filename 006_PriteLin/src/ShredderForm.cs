@@ -4,7 +4,7 @@
  * ListView rows in the same order, so Run can pair the i-th path with the i-th row. Run sends each
  * target to ShredDir or ShredFile and passes a shared reboot list along; Write appends every step
  * to the log box, whose text is saved through Sys.SaveLog at the end. Program3.Main either runs a
- * windowless self-test that creates a file, shreds it with ShredderFormTests.Shred and records
+ * windowless self-test that creates a file, shreds it with ShredderSelfTest.Shred and records
  * whether it still exists, or calls Sys.EnsureAdmin and shows the form.
  */
 using System;
@@ -370,7 +370,7 @@ namespace PriteLin
                 sb.AppendLine("测试文件存在=" + File.Exists(f) + " 大小=" + new FileInfo(f).Length);
                 // The self-test calls the single zero-pass Shred, not the form's ShredFile, so the
                 // overwrite mode and reboot handling are not exercised.
-                ShredderFormTests.Shred(f);
+                ShredderSelfTest.Shred(f);
                 sb.AppendLine("粉碎后存在=" + File.Exists(f));
                 File.WriteAllText(Path.Combine(Sys.WorkDir, "selftest_3_文件粉碎器.txt"), sb.ToString(), Encoding.UTF8);
                 // Cleanup errors are ignored; the result file has already been written.
@@ -383,7 +383,7 @@ namespace PriteLin
         }
     }
 
-    public static class ShredderFormTests
+    public static class ShredderSelfTest
     {
         public static void Shred(string path)
         {
