@@ -232,17 +232,15 @@ namespace PriteLin
                             if (sb.Length > 0) sb.Append('\\');
                             sb.Append(parts[k]);
                         }
-                        // This local list shadows the RichTextBox field; Write still appends to
-                        // the form's log box.
-                        List<string> log = new List<string>();
-                        if (Kit.Sys.DeleteRegTree(parts[0], parts[1], sb.ToString(), log)) ok++;
-                        foreach (var m in log) Write(m);
+                        List<string> lines = new List<string>();
+                        if (Kit.Sys.DeleteRegTree(parts[0], parts[1], sb.ToString(), lines)) ok++;
+                        foreach (var m in lines) Write(m);
                     }
                     else if (row[0] == "空壳目录")
                     {
-                        List<string> log = new List<string>();
-                        Kit.Sys.DeleteDir(row[1], log);
-                        foreach (var m in log) Write(m);
+                        List<string> lines = new List<string>();
+                        Kit.Sys.DeleteDir(row[1], lines);
+                        foreach (var m in lines) Write(m);
                         // This row counts as handled whatever DeleteDir reports, unlike the
                         // registry and service branches, which count only on a true result.
                         ok++;
@@ -252,12 +250,12 @@ namespace PriteLin
                         // "svc -> path" yields "svc", the service name that Scan put before the
                         // arrow.
                         string nm = row[1].Split(new string[] { " -> " }, StringSplitOptions.None)[0];
-                        List<string> log = new List<string>();
+                        List<string> lines = new List<string>();
                         // The service is stopped first, and its messages are collected, before
                         // deletion is attempted.
-                        Kit.Sys.StopService(nm, log);
-                        if (Kit.Sys.DeleteService(nm, log)) ok++;
-                        foreach (var m in log) Write(m);
+                        Kit.Sys.StopService(nm, lines);
+                        if (Kit.Sys.DeleteService(nm, lines)) ok++;
+                        foreach (var m in lines) Write(m);
                     }
                     else if (row[0] == "临时垃圾")
                     {
