@@ -192,9 +192,9 @@ namespace Kit {
                     string parentPath = "";
                     // Splits at the last backslash, e.g. "SOFTWARE\A\B" gives parent "SOFTWARE\A"
                     // and leaf "B"; a single segment such as "A" has the hive itself as parent.
-                    int ai = subKey.LastIndexOf('\\');
+                    int slash = subKey.LastIndexOf('\\');
                     string leaf = subKey;
-                    if (ai > 0) { parentPath = subKey.Substring(0, ai); leaf = subKey.Substring(ai + 1); }
+                    if (slash > 0) { parentPath = subKey.Substring(0, slash); leaf = subKey.Substring(slash + 1); }
                     parent = bk.OpenSubKey(parentPath, true);
                     // A missing parent returns false without writing a log line.
                     if (parent == null) return false;
