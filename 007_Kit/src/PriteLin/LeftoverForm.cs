@@ -117,7 +117,7 @@ namespace PriteLin
                 if (sv.Exe.Length == 0) continue;
                 if (File.Exists(sv.Exe)) continue;
                 // ImagePath 不含路径分隔符的不是文件路径，跳过
-                if (!sv.ImagePath.ToLowerInvariant().Contains("\\")) continue;
+                if (!sv.ImagePath.Contains("\\")) continue;
                 AddRow("孤儿" + (sv.IsDriver ? "驱动" : "服务"), sv.Name + " -> " + sv.ImagePath,
                     "文件已不存在，仅剩注册表登记项");
             }
